@@ -374,6 +374,10 @@ namespace PortablePals
             {
                 cd.addOrUpdateCustomData<string>("PP_CG", CompatPatches.CreatureGenetics_API.GetDNA(hovCreature));
             }
+            if (Plugin.hasAT)
+            {
+                cd.addOrUpdateCustomData<string>("PP_AT", CompatPatches.AllTame_API.GetDNA(hovCreature));
+            }
             if (Plugin.hasMonMod)
             {
                 cd.addOrUpdateCustomData<string>("PP_MonMod", CompatPatches.MonsterMod.getModifiers(hovCreature));
@@ -542,9 +546,18 @@ namespace PortablePals
         public static void ReleaseCreature_PostAwake(Character creature, ItemDrop.ItemData palstone)
         {
             API.ReleaseCreature_PostAwake(creature, palstone.m_customData);
+
+            if (Plugin.hasAT && palstone.m_customData.TryGetValue("PP_AT", out string dna) && long.TryParse(dna, out long hash))
+            {
+                CompatPatches.AllTame_API.setDNA(creature.gameObject, hash, 0);
+            }
         }
         public static void ReleaseCreature_PostRelease(Character creature, TimedScaleAndFreeze tsf)
         {
+            if (Plugin.hasSLS)
+            {
+                CompatPatches.SLS.SetSLSColorFromZDO(creature);
+            }
         }
 
         private static Character ReleaseCreature(Player plr, ItemDrop.ItemData item)

@@ -227,6 +227,7 @@ namespace PortablePals
             DBG.blogInfo("Patching Select");
             harmony.PatchAll(typeof(Patches));
             harmony.PatchAll(typeof(CatchPal));
+            harmony.PatchAll(typeof(Plugin));
             if (hasCLLC)
             {
                 harmony.PatchAll(typeof(CompatPatches.CLLC_Patches));
