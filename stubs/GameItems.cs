@@ -136,6 +136,7 @@ public class ObjectDB : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        m_items.ForEach(item => item.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = item);
     }
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(item => item && item.name == name);

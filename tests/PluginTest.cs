@@ -22,6 +22,7 @@ namespace PortablePals.Tests
         {
             World.Load(OtherPlugins);
             Boar = World.CreaturePrefab("Boar");
+            ZNet.instance.m_netTime = 10000;
             Frames.Run(2f);
         }
 
