@@ -28,11 +28,8 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID;
-
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
         }
     }
 
@@ -73,7 +70,7 @@ namespace BepInEx.Configuration
         {
             if (!m_entries.TryGetValue((section, key), out object entry))
             {
-                m_entries[(section, key)] = entry = new ConfigEntry<T> { Value = defaultValue, Description = configDescription };
+                m_entries[(section, key)] = entry = new ConfigEntry<T> { Value = defaultValue };
             }
             return (ConfigEntry<T>)entry;
         }
@@ -87,18 +84,12 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value;
-        public ConfigDescription Description;
     }
 
     public class ConfigDescription
     {
-        public string Description;
-        public object[] Tags;
-
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description;
-            Tags = tags;
         }
     }
 

@@ -118,11 +118,9 @@ public class Inventory
         return false;
     }
 
-    public int m_changes;
-
+    // Nothing here listens for inventory changes.
     public void Changed(bool quiet = false, bool saveToDisk = true)
     {
-        m_changes++;
     }
 }
 

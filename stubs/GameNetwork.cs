@@ -41,7 +41,6 @@ public struct ZDOID
     public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
     public override bool Equals(object obj) => obj is ZDOID other && this == other;
     public override int GetHashCode() => (UserID, ID).GetHashCode();
-    public override string ToString() => UserID + ":" + ID;
 }
 
 public static class ZDOVars
@@ -101,7 +100,6 @@ public class ZDO
     public void Set(int hash, string value) => SetValue(hash, value);
     public void Set(string name, byte[] value) => SetValue(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => SetValue(name.GetStableHashCode(), value);
-    public void Set(int hash, Vector3 value) => SetValue(hash, value);
     public void Set(string name, ZDOID value) => SetValue(name.GetStableHashCode(), value);
 
     public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
@@ -120,7 +118,6 @@ public class ZDO
     public bool GetString(string name, out string value) => TryGet(name.GetStableHashCode(), out value);
     public byte[] GetByteArray(string name) => Get<byte[]>(name.GetStableHashCode(), null);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
 }
 

@@ -79,12 +79,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_active = true;
         public Transform transform { get; }
-        public GameObject gameObject => this;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -92,7 +86,6 @@ namespace UnityEngine
             Attach(transform);
         }
 
-        public bool activeSelf => m_active;
 
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -265,11 +258,8 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
@@ -315,7 +305,7 @@ namespace UnityEngine
     /// <summary>
     /// Positions and rotations are kept in world space; only the scale is local.
     /// </summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
@@ -360,11 +350,6 @@ namespace UnityEngine
         public Transform Find(string childName)
         {
             return m_children.FirstOrDefault(c => c.gameObject.name == childName);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return m_children.ToList().GetEnumerator();
         }
     }
 
@@ -501,11 +486,6 @@ namespace UnityEngine
         {
             return s_random.Next(min, max);
         }
-
-        public static float Range(float min, float max)
-        {
-            return min + (float)s_random.NextDouble() * (max - min);
-        }
     }
 
     public class ScriptableObject : Object
@@ -516,7 +496,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { Force }
 
     [Flags]
     public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
@@ -527,10 +507,12 @@ namespace UnityEngine
         public RigidbodyConstraints constraints;
         public Vector3 velocity;
 
+        /// <summary>
+        /// A force pushes the body for one frame.
+        /// </summary>
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            float scale = mode == ForceMode.Force ? Frames.FrameTime / mass : mode == ForceMode.Impulse ? 1f / mass : mode == ForceMode.Acceleration ? Frames.FrameTime : 1f;
-            velocity += force * scale;
+            velocity += force * (Frames.FrameTime / mass);
         }
     }
 
