@@ -76,7 +76,7 @@ namespace PortablePals.Tests
             Assert.Equal(0, CatchPal.attemptCatch(World.Player, stone));
             Assert.Equal("", MessageHud.instance.m_centerMessage);
 
-            stone.m_customData["PP_LastCatch"] = (Time.time - 5f).ToString();
+            stone.m_customData["PP_LastCatch"] = (Time.time - 4.5f).ToString();
             Assert.Equal(0, CatchPal.attemptCatch(World.Player, stone));
             Assert.Equal("Item in cooldown, try again in 16s", MessageHud.instance.m_centerMessage);
         }

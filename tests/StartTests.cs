@@ -17,11 +17,14 @@ namespace PortablePals.Tests
             Assert.Equal(20f, Plugin.cooldown.Value);
             Assert.Equal("piece_workbench:3", Plugin.craftingStation.Value);
             var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
-            foreach (string method in new[] { "Attack.Start", "ItemData.GetTooltip", "ObjectDB.Awake", "Character.Awake", "ZNetView.Awake", "InventoryGui.CanRepair", "ZNetScene.Shutdown", "InventoryGrid.UpdateGui", "HotkeyBar.UpdateIcons" })
+            foreach (string method in new[] { "Attack.Start", "ItemData.GetTooltip", "ObjectDB.Awake", "Character.Awake", "ZNetView.Awake", "InventoryGui.CanRepair", "ZNetScene.Shutdown", "InventoryGrid.UpdateGui", "HotkeyBar.UpdateIcons",
+                "CreatureLevelControl.PatchSize", "DNA.setTraits", "SizeModifications.SetSizeModification", "Humanoid.GiveDefaultItems" })
             {
                 Assert.Contains(method, patched);
             }
             Assert.Equal("PalStone_Icon_overlay", PrefabManager.CapturedBadge.name);
+            Assert.Equal(CompatPatches.SaveZDO_API.zdoType.Int, CompatPatches.SaveZDO_API.CategorizedZDOs["HorseMaterial"]);
+            Assert.Equal(CompatPatches.SaveZDO_API.zdoType.Long, CompatPatches.SaveZDO_API.CategorizedZDOs["playerID"]);
         }
 
         [Fact]
