@@ -327,7 +327,7 @@ public class HitData
 
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4 }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal, VeryResistant }
 
     public struct DamageModPair
     {
@@ -352,5 +352,5 @@ public class HitData
 
 public class Skills
 {
-    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Axes = 7, Bows = 8, Unarmed = 11, All = 999 }
+    public enum SkillType { None = 0, Swords = 1, Axes = 7, Bows = 8, All = 999 }
 }

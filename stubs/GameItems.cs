@@ -46,13 +46,12 @@ public class ItemDrop : MonoBehaviour
         public long m_crafterID;
         public string m_crafterName = "";
 
-        public enum ItemType { None = 0, Material = 1, OneHandedWeapon = 3, Tool = 19 }
+        public enum ItemType { None = 0, Tool = 19 }
 
         public class SharedData
         {
             public string m_name = "";
             public string m_description = "";
-            public ItemType m_itemType = ItemType.Material;
             public ItemType m_attachOverride;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;

@@ -62,14 +62,12 @@ public class ZDO
 {
     private static uint s_nextID = 1;
     public ZDOID m_uid;
-    public int m_prefab;
     private long m_owner;
     private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
 
-    public ZDO(int prefab)
+    public ZDO()
     {
         m_uid = new ZDOID(ZDOMan.GetSessionID(), s_nextID++);
-        m_prefab = prefab;
         m_owner = ZDOMan.GetSessionID();
     }
 
@@ -202,7 +200,7 @@ public class ZNetView : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Awake()
     {
-        m_zdo = new ZDO(GetPrefabName().GetStableHashCode());
+        m_zdo = new ZDO();
         m_zdo.Set("prefab", GetPrefabName());
         ZNetScene.instance?.AddInstance(this);
     }

@@ -42,8 +42,7 @@ namespace UnityEngine
             string assetName = entry.GetProperty("name").GetString();
             if (entry.TryGetProperty("sprite", out _))
             {
-                var texture = new Texture2D { name = assetName };
-                assets = new Object[] { texture, new Sprite { name = assetName, texture = texture } };
+                assets = new Object[] { new Texture2D { name = assetName }, new Sprite { name = assetName } };
             }
             else
             {

@@ -79,13 +79,13 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_active = true;
         public Transform transform { get; }
+
         public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
             Attach(transform);
         }
-
 
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -372,7 +372,7 @@ namespace UnityEngine
             }
         }
 
-        public static void Frame()
+        private static void Frame()
         {
             Time.deltaTime = FrameTime;
             Time.time += FrameTime;
@@ -399,7 +399,7 @@ namespace UnityEngine
             DestroyPending();
         }
 
-        public static void DestroyPending()
+        private static void DestroyPending()
         {
             foreach (Object obj in s_toDestroy.ToList())
             {
@@ -498,8 +498,7 @@ namespace UnityEngine
 
     public enum ForceMode { Force }
 
-    [Flags]
-    public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
+    public enum RigidbodyConstraints { FreezeAll = 126 }
 
     public class Rigidbody : Component
     {
@@ -589,6 +588,5 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture;
     }
 }
