@@ -255,7 +255,7 @@ namespace PortablePals
             {
                 // PP_CLLC holds "infusion,effect" separated by a comma. Entries equal to "None"
                 // are hidden.
-                string[] kv = dict.GetValueSafe("PP_CLLC").Split(',');
+                string[] kv = (dict.GetValueSafe("PP_CLLC") ?? "").Split(',');
                 if ((kv[0] ?? "") != "" && kv[0] != "None")
                 {
                     itemInfo.Append("$pp_infusion<color=orange>" + kv[0] + "</color>\n");

@@ -1,9 +1,11 @@
 // Stand-in for the LocalizationManager helper: loads the English translations that the plug-in
-// embeds ("key: text" lines, the text in quotes where it ends in a space) into the game's Localization.
+// embeds (a YAML mapping of key to text, read by YamlDotNet) into the game's Localization.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using YamlDotNet.Serialization;
 
 namespace LocalizationManager
 {
@@ -18,13 +20,10 @@ namespace LocalizationManager
                 if (!resource.EndsWith("English.yml", StringComparison.Ordinal)) continue;
                 using (var reader = new StreamReader(assembly.GetManifestResourceStream(resource)))
                 {
-                    for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
+                    var words = new DeserializerBuilder().Build().Deserialize<Dictionary<string, string>>(reader);
+                    foreach (KeyValuePair<string, string> word in words)
                     {
-                        int colon = line.IndexOf(':');
-                        if (colon <= 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
-                        string text = line.Substring(colon + 1).Trim();
-                        if (text.Length > 1 && text.StartsWith("\"") && text.EndsWith("\"")) text = text.Substring(1, text.Length - 2);
-                        Localization.instance.AddWord(line.Substring(0, colon).Trim(), text);
+                        Localization.instance.AddWord(word.Key, word.Value);
                     }
                 }
             }

@@ -180,6 +180,16 @@ namespace PortablePals.Tests
         }
 
         [Fact]
+        public void StarLevelSystem_ACreatureItNeverSizedComesBackAtItsOwnSize()
+        {
+            Plugin.hasSLS = true;
+            ItemDrop.ItemData stone = Catch(World.SpawnTamed(Boar, "", 1));
+            Assert.Equal("0", stone.m_customData["PP_SLS_General"]);
+            Character released = Release(stone);
+            Assert.Equal(Boar.transform.localScale, released.transform.localScale);
+        }
+
+        [Fact]
         public void StarLevelSystem_ColourNeedsFourParts()
         {
             Character boar = World.SpawnTamed(Boar, "", 1);

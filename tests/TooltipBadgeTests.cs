@@ -73,6 +73,16 @@ namespace PortablePals.Tests
             Assert.Contains("Effect: <color=orange>Quick</color>", text);
         }
 
+        [Fact]
+        public void Tooltip_OfAStoneFilledBeforeCLLC_ShowsTheCreatureWithCLLCPresent()
+        {
+            Plugin.hasCLLC = true;
+            string text = Tooltip(Stored("PalStone", ("PP_Lvl", "2")));
+            Assert.Contains("Holds: <color=green>Boar</color>\nLevel: <color=orange>2</color>", text);
+            Assert.DoesNotContain("Infusion:", text);
+            Assert.DoesNotContain("Effect:", text);
+        }
+
         private static bool? Badge(Transform slot)
         {
             Transform badge = slot.Find("PP_CapturedBadge");

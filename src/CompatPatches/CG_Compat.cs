@@ -418,7 +418,7 @@ namespace CompatPatches
             }
 
             float sls_Lvl;
-            if (float.TryParse(str_SLS_gen_splits[0], out sls_Lvl))
+            if (float.TryParse(str_SLS_gen_splits[0], out sls_Lvl) && sls_Lvl > 0)
             {
                  
                 PortablePals.TimedScaleAndFreeze tsf;
@@ -453,7 +453,7 @@ namespace CompatPatches
             ZDO zdo = character.m_nview.GetZDO();
             string str_SLS_gen = "";
             // Only the x component of the SLS size vector is kept, and a creature without one
-            // records "0".
+            // records "0", which SetSLSData reads as no size.
             str_SLS_gen += zdo.GetVec3(StarLevelSystem.common.DataObjects.SLS_SIZE, Vector3.zero).x.ToString();
 
             Utils2.addOrUpdateCustomData(custData, "PP_SLS_General", str_SLS_gen);
