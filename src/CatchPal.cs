@@ -144,7 +144,7 @@ namespace PortablePals
         }
 
         [HarmonyPatch(typeof(ZNetView), "Awake"), HarmonyPostfix]
-        static void CheckDataPost(Character __instance)
+        static void CheckDataPost(ZNetView __instance)
         {
             if (!__instance.TryGetComponent<ReleaseData>(out var ps))
                 return;
@@ -164,7 +164,10 @@ namespace PortablePals
             if (item.m_customData.TryGetValue("PP_Prefab", out string lastName)
                 && (lastName ?? "") != "")
             {
-                ReleaseCreature(plr, item);
+                if (ReleaseCreature(plr, item) == null)
+                {
+                    return 0;
+                }
 
                 if (item.m_shared.m_useDurability)
                 {
@@ -255,7 +258,7 @@ namespace PortablePals
             if ((creatureZDO.GetZDOID("PP_Catcher").UserID) != 0)
             {
                 DBG.blogDebug("Already has Catcher ZDOID");
-                if ((Time.time - creatureZDO.GetFloat("PP_CatcherTime")) < 5)
+                if ((ZNet.instance.m_netTime - creatureZDO.GetFloat("PP_CatcherTime")) < 5)
                 {
                     return false;
                 }
@@ -276,7 +279,7 @@ namespace PortablePals
 
 
             creatureZDO.Set("PP_Catcher", plr.m_nview.GetZDO().m_uid);
-            creatureZDO.Set("PP_CatcherTime", Time.time);
+            creatureZDO.Set("PP_CatcherTime", (float)ZNet.instance.m_netTime);
             DBG.blogDebug("Set ZDOID");
 
 

@@ -260,7 +260,7 @@ namespace PortablePals
                 {
                     itemInfo.Append("$pp_infusion<color=orange>" + kv[0] + "</color>\n");
                 }
-                if (kv.Length>1 && (kv[1] + "None") != "" && kv[1] != "None")
+                if (kv.Length>1 && (kv[1] ?? "") != "" && kv[1] != "None")
                 {
                     itemInfo.Append("$pp_effect<color=orange>" + kv[1] + "</color>\n");
                 }

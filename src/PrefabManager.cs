@@ -162,6 +162,8 @@ namespace PortablePals
          {
             ItemManager.Instance.RemoveRecipe(newRecipe.name);
          }
+         // A recipe injected by an earlier update is not known to the ItemManager.
+         ObjectDB.instance.m_recipes.RemoveAll(r => r.name == newRecipe.name);
 
          //Inject new recipe
          ObjectDB.instance.m_recipes.Add(newRecipe);

@@ -55,6 +55,15 @@ namespace PortablePals
          }
       }
 
+      void OnDestroy()
+      {
+         // The copies are not freed with their renderers.
+         foreach (var item in materials)
+         {
+            Destroy(item);
+         }
+      }
+
 
       void Update()
       {

@@ -153,6 +153,7 @@ namespace Jotunn.Managers
     {
         private static ItemManager s_instance;
         private readonly List<CustomItem> m_items = new List<CustomItem>();
+        private readonly List<Recipe> m_recipes = new List<Recipe>();
 
         public static ItemManager Instance
         {
@@ -176,9 +177,17 @@ namespace Jotunn.Managers
 
         public CustomItem GetItem(string name) => m_items.FirstOrDefault(i => i.ItemPrefab.name == name);
 
-        public Recipe GetRecipe(string name) => ObjectDB.instance.m_recipes.FirstOrDefault(r => r.name == name);
+        /// <summary>
+        /// Only the recipes this manager made are known to it, not those put in the database by others.
+        /// </summary>
+        public Recipe GetRecipe(string name) => m_recipes.FirstOrDefault(r => r.name == name);
 
-        public void RemoveRecipe(string name) => ObjectDB.instance.m_recipes.RemoveAll(r => r.name == name);
+        public void RemoveRecipe(string name)
+        {
+            Recipe recipe = GetRecipe(name);
+            m_recipes.Remove(recipe);
+            ObjectDB.instance.m_recipes.Remove(recipe);
+        }
 
         private static void RegisterItems(ObjectDB __instance)
         {
@@ -200,6 +209,8 @@ namespace Jotunn.Managers
                 .Where(r => r.m_resItem != null).ToArray();
             db.m_recipes.RemoveAll(r => r.name == recipe.name);
             db.m_recipes.Add(recipe);
+            s_instance.m_recipes.RemoveAll(r => r.name == recipe.name);
+            s_instance.m_recipes.Add(recipe);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CompatPatches;
@@ -157,26 +158,37 @@ namespace PortablePals.Tests
             Assert.Equal(1.1f, released.GetComponent<TimedScaleAndFreeze>().DNA_Scale, 3);
         }
 
-        [Fact]
-        public void StarLevelSystem_SizeModifiersAndColourGoThroughTheStone()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void StarLevelSystem_SizeModifiersAndColourGoThroughTheStone(string culture)
         {
             Plugin.hasSLS = true;
-            Character boar = World.SpawnTamed(Boar, "", 3);
-            StarLevelSystem.modules.Sizes.SizeModifications.SetSizeModification(boar.gameObject, boar.m_nview, new StarLevelSystem.common.DataObjects.CharacterCacheEntry { Level = 3 });
-            boar.m_nview.GetZDO().Set("SLS_MODV2", "Fast,Big");
-            StarLevelSystem.modules.APIReciever.UpdateCreatureColorization(boar, 0.9f, 0.1f, 0.8f, true);
-            ItemDrop.ItemData stone = Catch(boar);
-            Assert.Equal(("1.2", "Fast,Big", "0.1,0.8,0.9,1"), (stone.m_customData["PP_SLS_General"], stone.m_customData["PP_SLS_MODS"], stone.m_customData["PP_SLS_HSVE"]));
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                Character boar = World.SpawnTamed(Boar, "", 3);
+                StarLevelSystem.modules.Sizes.SizeModifications.SetSizeModification(boar.gameObject, boar.m_nview, new StarLevelSystem.common.DataObjects.CharacterCacheEntry { Level = 3 });
+                boar.m_nview.GetZDO().Set("SLS_MODV2", "Fast,Big");
+                StarLevelSystem.modules.APIReciever.UpdateCreatureColorization(boar, 0.9f, 0.1f, 0.8f, true);
+                ItemDrop.ItemData stone = Catch(boar);
+                Assert.Equal(("1.2", "Fast,Big", "0.1,0.8,0.9,1"), (stone.m_customData["PP_SLS_General"], stone.m_customData["PP_SLS_MODS"], stone.m_customData["PP_SLS_HSVE"]));
 
-            Character released = Release(stone, 0.7f);
-            Vector3 growIn = released.GetComponent<TimedScaleAndFreeze>().getPreviousScale();
-            StarLevelSystem.modules.Sizes.SizeModifications.SetSizeModification(released.gameObject, released.m_nview, new StarLevelSystem.common.DataObjects.CharacterCacheEntry { Level = 3 });
-            Assert.Equal(growIn, released.transform.localScale);
-            Assert.NotEqual("0.1,0.8,0.9,1", SLS.GetSLSColor(released));
-            Frames.Run(1.5f);
-            Assert.Equal("Fast,Big", released.m_nview.GetZDO().GetString("SLS_MODV2"));
-            Assert.Equal(1.2f, released.transform.localScale.x, 3);
-            Assert.Equal("0.1,0.8,0.9,1", SLS.GetSLSColor(released));
+                Character released = Release(stone, 0.7f);
+                Vector3 growIn = released.GetComponent<TimedScaleAndFreeze>().getPreviousScale();
+                StarLevelSystem.modules.Sizes.SizeModifications.SetSizeModification(released.gameObject, released.m_nview, new StarLevelSystem.common.DataObjects.CharacterCacheEntry { Level = 3 });
+                Assert.Equal(growIn, released.transform.localScale);
+                Assert.NotEqual("0.1,0.8,0.9,1", SLS.GetSLSColor(released));
+                Frames.Run(1.5f);
+                Assert.Equal("Fast,Big", released.m_nview.GetZDO().GetString("SLS_MODV2"));
+                Assert.Equal(1.2f, released.transform.localScale.x, 3);
+                Assert.Equal("0.1,0.8,0.9,1", SLS.GetSLSColor(released));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using CreatureGenetics;
@@ -418,7 +419,7 @@ namespace CompatPatches
             }
 
             float sls_Lvl;
-            if (float.TryParse(str_SLS_gen_splits[0], out sls_Lvl) && sls_Lvl > 0)
+            if (float.TryParse(str_SLS_gen_splits[0], NumberStyles.Float, CultureInfo.InvariantCulture, out sls_Lvl) && sls_Lvl > 0)
             {
                  
                 PortablePals.TimedScaleAndFreeze tsf;
@@ -454,7 +455,7 @@ namespace CompatPatches
             string str_SLS_gen = "";
             // Only the x component of the SLS size vector is kept, and a creature without one
             // records "0", which SetSLSData reads as no size.
-            str_SLS_gen += zdo.GetVec3(StarLevelSystem.common.DataObjects.SLS_SIZE, Vector3.zero).x.ToString();
+            str_SLS_gen += zdo.GetVec3(StarLevelSystem.common.DataObjects.SLS_SIZE, Vector3.zero).x.ToString(CultureInfo.InvariantCulture);
 
             Utils2.addOrUpdateCustomData(custData, "PP_SLS_General", str_SLS_gen);
 
@@ -491,13 +492,13 @@ namespace CompatPatches
                 return "";
             }
 
-            var color_data = materials[0].GetFloat("_Hue").ToString() + ",";
-            color_data += materials[0].GetFloat("_Saturation").ToString() + ",";
-            color_data += materials[0].GetFloat("_Value").ToString() + ",";
+            var color_data = materials[0].GetFloat("_Hue").ToString(CultureInfo.InvariantCulture) + ",";
+            color_data += materials[0].GetFloat("_Saturation").ToString(CultureInfo.InvariantCulture) + ",";
+            color_data += materials[0].GetFloat("_Value").ToString(CultureInfo.InvariantCulture) + ",";
             var color = materials[0].GetColor("_EmissionColor");
             // maxColorComponent looks only at red, green and blue, so a black emission colour
             // records 0 whatever its alpha.
-            color_data += (color.maxColorComponent > 0 ? color.a : 0).ToString();
+            color_data += (color.maxColorComponent > 0 ? color.a : 0).ToString(CultureInfo.InvariantCulture);
 
             blogDebug("hsve:"+color_data);
             return color_data;
@@ -516,13 +517,13 @@ namespace CompatPatches
             float hue;
             // A part that fails to parse becomes 0, because TryParse sets its out value to 0 on
             // failure.
-            float.TryParse(color_parts[0], out hue);
+            float.TryParse(color_parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out hue);
             float saturation;
-            float.TryParse(color_parts[1], out saturation);
+            float.TryParse(color_parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out saturation);
             float val;
-            float.TryParse(color_parts[2], out val);
+            float.TryParse(color_parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out val);
             float emission;
-            float.TryParse(color_parts[3], out emission);
+            float.TryParse(color_parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out emission);
 
             // The API takes value before hue and saturation, unlike the stored order, and emission
             // is reduced to on or off.
