@@ -178,7 +178,8 @@ namespace Jotunn.Managers
         public CustomItem GetItem(string name) => m_items.FirstOrDefault(i => i.ItemPrefab.name == name);
 
         /// <summary>
-        /// Only the recipes this manager made are known to it, not those put in the database by others.
+        /// Only the recipes this manager made are known to it, not those put in the database by
+        /// others.
         /// </summary>
         public Recipe GetRecipe(string name) => m_recipes.FirstOrDefault(r => r.name == name);
 
