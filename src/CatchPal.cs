@@ -5,7 +5,6 @@ using Jotunn;
 using UnityEngine;
 using Jotunn.Utils;
 using System.Security.Policy;
-using Jotunn.Extensions;
 using static Character;
 using System.Collections.Generic;
 using HarmonyLib;

@@ -1,12 +1,10 @@
 using HarmonyLib;
-using Jotunn.Extensions;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using PortablePals;
 using System;
 using Jotunn.Managers;
-using UnityEngine.SocialPlatforms;
 using static PortablePals.Plugin;
 using static PortablePals.DBG;
 

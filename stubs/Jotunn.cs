@@ -26,14 +26,6 @@ namespace Jotunn
     }
 }
 
-namespace Jotunn.Extensions
-{
-    // Only named by a using in the plug-in; nothing in it is called.
-    internal static class Unused
-    {
-    }
-}
-
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { EveryoneMustHaveMod }

@@ -51,22 +51,6 @@ namespace CreatureGenetics.SharedContent
     }
 }
 
-namespace CreatureGenetics.Patches
-{
-    // Only named by a using in the plug-in.
-    internal static class Unused
-    {
-    }
-}
-
-namespace CreatureGenetics.Helpers
-{
-    // Only named by a using in the plug-in.
-    internal static class Unused
-    {
-    }
-}
-
 namespace StarLevelSystem.common
 {
     public class DataObjects
@@ -111,14 +95,6 @@ namespace StarLevelSystem.modules.Sizes
             obj.transform.localScale = size;
             zview.m_zdo.Set(common.DataObjects.SLS_SIZE, size);
         }
-    }
-}
-
-namespace StarLevelSystem.Systems
-{
-    // Only named by a using in the plug-in.
-    internal static class Unused
-    {
     }
 }
 

@@ -131,11 +131,3 @@ namespace UnityEngine.SceneManagement
         }
     }
 }
-
-namespace UnityEngine.SocialPlatforms
-{
-    // Only named by a using in the plug-in; nothing in it is called.
-    internal static class Unused
-    {
-    }
-}

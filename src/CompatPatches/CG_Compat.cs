@@ -12,18 +12,14 @@ using Jotunn.Utils;
 using Jotunn.Managers;
 using Jotunn.Entities;
 using Jotunn.Configs;
-using Jotunn.Extensions;
 using PortablePals;
 using static PortablePals.Plugin;
-using CreatureGenetics.Patches;
 using CreatureGenetics.SharedContent;
 using static PortablePals.DBG;
 using static Terminal;
-using CreatureGenetics.Helpers;
 using Jotunn;
 using UnityEngine.UI;
 using UnityEngine;
-using StarLevelSystem.Systems;
 
 namespace CompatPatches
 {
