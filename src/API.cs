@@ -44,8 +44,7 @@ namespace PortablePals
 
       public static bool CanCapture(Character character, Player player)
       {
-         var res = BetterRiding.CanCapture(character, player);
-         return res;
+         return BetterRiding.CanCapture(character, player);
       }
    }
 

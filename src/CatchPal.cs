@@ -318,7 +318,7 @@ namespace PortablePals
             if (rightItem == null)
                 return null;
 
-            if (!((UnityEngine.Object)rightItem.m_dropPrefab).name.Contains("PalStone"))
+            if (!rightItem.m_dropPrefab.name.Contains("PalStone"))
             {
                 return null;
             }
@@ -332,12 +332,12 @@ namespace PortablePals
 
             cd.addOrUpdateCustomData<string>("PP_Prefab", hovCreature.m_nview.GetPrefabName());
 
-            cd.addOrUpdateCustomData<string>("PP_Name", hovCreature.m_nview.GetZDO().GetString(StringExtensionMethods.GetStableHashCode("TamedName")));
+            cd.addOrUpdateCustomData<string>("PP_Name", hovCreature.m_nview.GetZDO().GetString(ZDOVars.s_tamedName));
 
             cd.addOrUpdateCustomData<string>("PP_Lvl", hovCreature.m_level.ToString());
             cd.addOrUpdateCustomData<string>("PP_Health", hovCreature.GetHealth().ToString());
 
-            float timeFeedDiff = (hovCreature.m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding) / 10000000f);
+            float timeFeedDiff = (hovCreature.m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding) / (float)TimeSpan.TicksPerSecond);
             int lastFed = (int)(ZNet.instance.m_netTime - timeFeedDiff);
             cd.addOrUpdateCustomData<string>("PP_LastFed", lastFed + "");
 
@@ -347,7 +347,7 @@ namespace PortablePals
             Growup growUp = hovCreature.gameObject.GetComponent<Growup>();
             if (growUp)
             {
-                float timeGrowDiff = (hovCreature.m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) / 10000000f);
+                float timeGrowDiff = (hovCreature.m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) / (float)TimeSpan.TicksPerSecond);
                 int growTime = (int)(ZNet.instance.m_netTime - timeGrowDiff);
                 DBG.blogDebug("growTime " + growTime);
                 cd.addOrUpdateCustomData<string>("PP_growTime", growTime + "");
@@ -572,7 +572,7 @@ namespace PortablePals
 
             GameObject creaturePrefab = ZNetScene.instance.GetPrefab(prefabName.GetStableHashCode());
 
-            if (!(bool)creaturePrefab)
+            if (!creaturePrefab)
             {
                 return null;
             }
@@ -617,7 +617,6 @@ namespace PortablePals
 
 
             ZNetView nview = newCreature.GetComponent<ZNetView>();
-            ZNetView charNview = character.GetComponent<ZNetView>();
 
             if (nview == null || !nview.IsValid())
             {
@@ -640,7 +639,7 @@ namespace PortablePals
 
 
             cd.TryGetValue("PP_LastCatch", out string ogLastCatch);
-            ((Humanoid)plr).RightItem.m_customData.addOrUpdateCustomData<string>("PP_Prefab", "");
+            plr.RightItem.m_customData.addOrUpdateCustomData<string>("PP_Prefab", "");
             item.m_customData.addOrUpdateCustomData<string>("PP_LastCatch", Time.time + "");
             DBG.blogDebug("Scale=" + newCreature.transform.localScale);
             newCreature.transform.localScale = startScale;
@@ -670,10 +669,7 @@ namespace PortablePals
             }
 
             character.m_nview.GetZDO().Set(ZDOVars.s_tamed, true);
-            character.m_nview.InvokeRPC("RPC_SetTamed", new object[]
-            {
-                true
-            });
+            character.m_nview.InvokeRPC("RPC_SetTamed", true);
 
             if (cd.TryGetValue("PP_Name", out string Name) && Name != "")
             {
@@ -694,8 +690,7 @@ namespace PortablePals
                             {
                                 try
                                 {
-                                    var parameters = new object[] { Name };
-                                    metadata1.Invoke(c, parameters);
+                                    metadata1.Invoke(c, new object[] { Name });
                                     break;
                                 }
                                 catch
@@ -812,7 +807,7 @@ namespace PortablePals
                 float.TryParse(feedStr, out float lastFedFloat);
                 if (lastFedFloat != 0)
                 {
-                    long ticks = Math.Max(ZNet.instance.GetTime().Ticks - Convert.ToInt64(lastFedFloat * 10000000), 0);
+                    long ticks = Math.Max(ZNet.instance.GetTime().Ticks - Convert.ToInt64(lastFedFloat * TimeSpan.TicksPerSecond), 0);
                     DBG.blogDebug("lastFed =" + lastFedFloat + ", ticks=" + ticks);
                     character.m_nview.GetZDO().Set(ZDOVars.s_tameLastFeeding, ticks);
                 }
@@ -824,7 +819,7 @@ namespace PortablePals
                 float.TryParse(growTimeStr, out float growTimeFloat);
                 if (growTimeFloat != 0)
                 {
-                    long ticks = Math.Max(ZNet.instance.GetTime().Ticks - Convert.ToInt64(growTimeFloat * 10000000), 0);
+                    long ticks = Math.Max(ZNet.instance.GetTime().Ticks - Convert.ToInt64(growTimeFloat * TimeSpan.TicksPerSecond), 0);
                     DBG.blogDebug("grow =" + growTimeFloat + ", ticks=" + ticks);
                     character.m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ticks);
                 }
@@ -898,7 +893,7 @@ namespace PortablePals
         private static void regainControl_Repeat(Player plr, bool repeat = false)
         {
             ItemDrop.ItemData rightItem = plr.RightItem;
-            if (rightItem == null || !((UnityEngine.Object)rightItem.m_dropPrefab).name.Contains("PalStone"))
+            if (rightItem == null || !rightItem.m_dropPrefab.name.Contains("PalStone"))
             {
                 DBG.blogDebug("Invalid Item to regain control from");
                 return;

@@ -338,7 +338,7 @@ namespace PortablePals
          // A durability of zero or less turns durability off completely.
          if (Plugin.durability.Value > 0)
          {
-            id2.m_shared.m_maxDurability = (float)(Plugin.durability.Value * T2_dura_mod);
+            id2.m_shared.m_maxDurability = Plugin.durability.Value * T2_dura_mod;
             id2.m_shared.m_useDurability = true;
          }
          else
@@ -374,8 +374,7 @@ namespace PortablePals
 
          var speed_effs = GameObject.Instantiate(rel_transform.Find("vfx_SpeedRelease").gameObject, Root.transform);
 
-         var prefab = NewStickyEffect();
-         SE_SpeedBuff.m_startEffects.m_effectPrefabs = prefab;
+         SE_SpeedBuff.m_startEffects.m_effectPrefabs = NewStickyEffect();
          // Each buff gets its own new EffectData array, so the three do not share and overwrite
          // one prefab slot.
          SE_SpeedBuff.m_startEffects.m_effectPrefabs[0].m_prefab = speed_effs;
@@ -385,16 +384,14 @@ namespace PortablePals
          SE_SpeedBuff.m_speedModifier = 1 + Plugin.speedIncrease.Value;
 
          var heal_effs = GameObject.Instantiate(rel_transform.Find("vfx_HealRelease").gameObject, Root.transform);
-         prefab = NewStickyEffect();
-         SE_HealBuff.m_startEffects.m_effectPrefabs = prefab;
+         SE_HealBuff.m_startEffects.m_effectPrefabs = NewStickyEffect();
          SE_HealBuff.m_startEffects.m_effectPrefabs[0].m_prefab = heal_effs;
 
          SE_HealBuff.name = "SE_PPHeal";
          SE_HealBuff.m_ttl = 10;
 
          var arm_effs = GameObject.Instantiate(rel_transform.Find("vfx_ArmourRelease").gameObject, Root.transform);
-         prefab = NewStickyEffect();
-         SE_ArmorBuff.m_startEffects.m_effectPrefabs = prefab;
+         SE_ArmorBuff.m_startEffects.m_effectPrefabs = NewStickyEffect();
          SE_ArmorBuff.m_startEffects.m_effectPrefabs[0].m_prefab = arm_effs;
 
          SE_ArmorBuff.name = "SE_PPArmour";

@@ -713,8 +713,7 @@ namespace CompatPatches
                 return "";
             }
 
-            string str = dna.DNA_hash.ToString();
-            return str;
+            return dna.DNA_hash.ToString();
         }
 
         [HarmonyPatch(typeof(AllTameable.DNA.DNA), nameof(AllTameable.DNA.DNA.setTraits))]
