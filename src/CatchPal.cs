@@ -115,18 +115,18 @@ namespace PortablePals
         [HarmonyPatch(typeof(Character), "Awake"), HarmonyPostfix]
         static void RegisterRPCs(Character __instance)
         {
-            ZNetView m_nview = __instance.m_nview;
-            m_nview.Register<ZDOID>("RPC_RequestCatch", RPC_RequestCatch);
-            m_nview.Register<ZDOID, ZDOID>("RPC_CatchEffect", RPC_CatchEffect);
+            ZNetView nview = __instance.m_nview;
+            nview.Register<ZDOID>("RPC_RequestCatch", RPC_RequestCatch);
+            nview.Register<ZDOID, ZDOID>("RPC_CatchEffect", RPC_CatchEffect);
 
-            if (m_nview.GetZDO() == null)
+            if (nview.GetZDO() == null)
                 return;
 
-            if (m_nview.GetZDO().GetBool(releaseZDOKey))
+            if (nview.GetZDO().GetBool(releaseZDOKey))
             {
                 DBG.blogDebug("Has Release ZDO");
                 ReleaseCreatureEffect(__instance);
-                m_nview.GetZDO().Set(releaseZDOKey, false);
+                nview.GetZDO().Set(releaseZDOKey, false);
 
             }
         }
@@ -685,12 +685,12 @@ namespace PortablePals
                         if (c.GetType().Name.Contains("Tameable"))
                         {
                             DBG.blogDebug("found alt Tameable with: " + c.GetType());
-                            System.Reflection.MethodInfo metadata1 = c.GetType().GetMethod("SetText");
-                            if (metadata1 != null)
+                            System.Reflection.MethodInfo setText = c.GetType().GetMethod("SetText");
+                            if (setText != null)
                             {
                                 try
                                 {
-                                    metadata1.Invoke(c, new object[] { Name });
+                                    setText.Invoke(c, new object[] { Name });
                                     break;
                                 }
                                 catch

@@ -77,10 +77,10 @@ namespace PortablePals
             // means a release, and zero or less means nothing happened.
             DBG.blogDebug("inPalStoneAttackAwake");
             // try to catch or release a creature
-            int la = CatchPal.attemptCatch((Player)character, weapon);
+            int result = CatchPal.attemptCatch((Player)character, weapon);
 
             // if a player's attack neither caught nor released a creature
-            if (character.IsPlayer() && la <= 0)
+            if (character.IsPlayer() && result <= 0)
             {
                 // reset attack time to allow trying the next attack again
                 weapon.m_lastAttackTime = UnityEngine.Time.time;
@@ -93,7 +93,7 @@ namespace PortablePals
             // animation update
 
             // catch
-            if (la == 2)
+            if (result == 2)
             {
                 // Catch uses a single-stage animation played fast.
                 __instance.m_attackAnimation = catch_anim;
@@ -203,11 +203,11 @@ namespace PortablePals
                 else
                 {
                     
-                    float maxDurability2 = item.GetMaxDurability(quality);
+                    float maxDurability = item.GetMaxDurability(quality);
                     float durability = item.m_durability;
                     // Shown as percent, then current/max. For example, 5 of 10 appears as "50%
                     // (5/10)".
-                    itemInfo.AppendFormat("\n$item_durability: <color=orange>{0}%</color> <color=yellow>({1}/{2})</color>", (item.GetDurabilityPercentage() * 100).ToString("0"), (durability).ToString("0"), (maxDurability2).ToString("0"));
+                    itemInfo.AppendFormat("\n$item_durability: <color=orange>{0}%</color> <color=yellow>({1}/{2})</color>", (item.GetDurabilityPercentage() * 100).ToString("0"), (durability).ToString("0"), (maxDurability).ToString("0"));
                 }
                 if (item.m_shared.m_canBeReparied && !crafting)
                 {
@@ -233,8 +233,8 @@ namespace PortablePals
 
             // The stored value is a prefab name. When the prefab has a Character, its display name
             // is shown instead; otherwise the raw prefab name is shown.
-            var nameSLS = ZNetScene.instance.GetPrefab(creatureName);
-            if (nameSLS && nameSLS.TryGetComponent(out Character chara))
+            var creaturePrefab = ZNetScene.instance.GetPrefab(creatureName);
+            if (creaturePrefab && creaturePrefab.TryGetComponent(out Character chara))
             {
                 creatureName = chara.m_name;
             }

@@ -99,7 +99,7 @@ namespace PortablePals
       private static Recipe ResetPalStoneRecipe(string recipeConfig, string item)
       {
          var itemPrefab = ObjectDB.instance.GetItemPrefab(item);
-         if (itemPrefab == null || !itemPrefab.TryGetComponent<ItemDrop>(out var itemDrop1))
+         if (itemPrefab == null || !itemPrefab.TryGetComponent<ItemDrop>(out var itemDrop))
          {
             DBG.blogWarning(item + " is null or does not have itemDrop");
             return null;
@@ -107,21 +107,21 @@ namespace PortablePals
 
          var newRecipe = ScriptableObject.CreateInstance<Recipe>();
          newRecipe.name = "Recipe_" + item;
-         newRecipe.m_item = itemDrop1;
+         newRecipe.m_item = itemDrop;
 
          //find station
-         string[] crS = Plugin.craftingStation.Value.Split(':');
-         GameObject craftingStation = ZNetScene.instance.GetPrefab(crS[0]);
+         string[] cStation = Plugin.craftingStation.Value.Split(':');
+         GameObject craftingStation = ZNetScene.instance.GetPrefab(cStation[0]);
          if (craftingStation == null || !craftingStation.TryGetComponent<CraftingStation>(out var station))
          {
-            DBG.blogWarning("invalid crafting station: " + crS[0]);
+            DBG.blogWarning("invalid crafting station: " + cStation[0]);
             return null;
          }
 
          newRecipe.m_craftingStation = station;
          newRecipe.m_repairStation = station;
 
-         if(crS.Length > 1 && int.TryParse(crS[1], out int minLvl))
+         if(cStation.Length > 1 && int.TryParse(cStation[1], out int minLvl))
          {
             newRecipe.m_minStationLevel = minLvl;
          }
@@ -170,7 +170,7 @@ namespace PortablePals
 
 
          //Apply config changes to palstone
-         SetDurability(ref itemDrop1.m_itemData);
+         SetDurability(ref itemDrop.m_itemData);
 
          return newRecipe;
 
@@ -180,8 +180,8 @@ namespace PortablePals
       {
          var require = new Piece.Requirement();
 
-         GameObject Material = ObjectDB.instance.GetItemPrefab(itemStr);
-         if (!Material || !Material.TryGetComponent<ItemDrop>(out var mterial))
+         GameObject materialPrefab = ObjectDB.instance.GetItemPrefab(itemStr);
+         if (!materialPrefab || !materialPrefab.TryGetComponent<ItemDrop>(out var materialDrop))
          {
             DBG.blogDebug("Ingredient: " + itemStr + " is not found");
             return null;
@@ -190,7 +190,7 @@ namespace PortablePals
          require.m_amount = amt;
          // Each upgrade level costs 75% of the base, rounded, e.g. 5 becomes 4.
          require.m_amountPerLevel = Mathf.RoundToInt(amt * 0.75f); //cost reduction
-         require.m_resItem = mterial;
+         require.m_resItem = materialDrop;
 
          return require;
       }
@@ -332,39 +332,39 @@ namespace PortablePals
          return name != "$palstone_base";
       }
 
-      public static void SetDurability(ref ItemDrop.ItemData id2)
+      public static void SetDurability(ref ItemDrop.ItemData itemData)
       {
-         float T2_dura_mod = isTier2Palstone(id2.m_shared.m_name) ? Plugin.T2Durability.Value : 1f;
+         float T2_dura_mod = isTier2Palstone(itemData.m_shared.m_name) ? Plugin.T2Durability.Value : 1f;
          // A durability of zero or less turns durability off completely.
          if (Plugin.durability.Value > 0)
          {
-            id2.m_shared.m_maxDurability = Plugin.durability.Value * T2_dura_mod;
-            id2.m_shared.m_useDurability = true;
+            itemData.m_shared.m_maxDurability = Plugin.durability.Value * T2_dura_mod;
+            itemData.m_shared.m_useDurability = true;
          }
          else
          {
-            id2.m_shared.m_useDurability = false;
+            itemData.m_shared.m_useDurability = false;
          }
          // Destroy-on-break overrides the repairable setting.
          if (Plugin.destroyOnBreak.Value)
          {
-            id2.m_shared.m_canBeReparied = false;
-            id2.m_shared.m_destroyBroken = true;
+            itemData.m_shared.m_canBeReparied = false;
+            itemData.m_shared.m_destroyBroken = true;
          }
          else
          {
             if (Plugin.repairable.Value)
             {
-               id2.m_shared.m_canBeReparied = true;
+               itemData.m_shared.m_canBeReparied = true;
             }
             else
             {
-               id2.m_shared.m_canBeReparied = false;
+               itemData.m_shared.m_canBeReparied = false;
             }
          }
 
          //for always show durability, force 19
-         id2.m_shared.m_attachOverride = ItemDrop.ItemData.ItemType.Tool;
+         itemData.m_shared.m_attachOverride = ItemDrop.ItemData.ItemType.Tool;
       }
 
       private void addEffects()

@@ -67,19 +67,19 @@ namespace PortablePals
                 List<ItemDrop.ItemData> allItems = __instance.m_inventory.GetAllItems();
                 // Every badge is hidden first, so a slot whose stone moved or was filled keeps no
                 // stale badge.
-                foreach (var item in __instance.m_elements)
+                foreach (var element in __instance.m_elements)
                 {
-                    disableBadgeOverlay(item.transform);
+                    disableBadgeOverlay(element.transform);
                 }
 
                 int inventoryWidth = __instance.m_inventory.GetWidth();
-                foreach (ItemDrop.ItemData item2 in allItems)
+                foreach (ItemDrop.ItemData item in allItems)
                 {
-                    InventoryElement element = __instance.GetElement(item2.m_gridPos.x, item2.m_gridPos.y, inventoryWidth);
+                    InventoryElement element = __instance.GetElement(item.m_gridPos.x, item.m_gridPos.y, inventoryWidth);
                     if (element == null)
                         continue;
 
-                    SetBadgeOverlay(element.transform, item2);
+                    SetBadgeOverlay(element.transform, item);
                 }
             }
 
@@ -117,20 +117,20 @@ namespace PortablePals
                     {
                         continue;
                     }
-                    HotkeyBar.ElementData elementData2 = __instance.m_elements[itemIndex];
-                    if (elementData2 == null)
+                    HotkeyBar.ElementData elementData = __instance.m_elements[itemIndex];
+                    if (elementData == null)
                         continue;
 
-                    SetBadgeOverlay(elementData2.m_go.transform, item);
+                    SetBadgeOverlay(elementData.m_go.transform, item);
                 }
             }
         }
 
         public static void disableBadgeOverlay(Transform element_trans)
         {
-            Image background_image = GetExistingCapturedBadge(element_trans);
-            if (background_image != null)
-                background_image.enabled = false;
+            Image badge = GetExistingCapturedBadge(element_trans);
+            if (badge != null)
+                badge.enabled = false;
         }
 
         public static void SetBadgeOverlay(Transform element_trans, ItemDrop.ItemData item)

@@ -45,8 +45,8 @@ namespace PortablePals
          colMulti = new Color(Mathf.Pow(endColorMulti.r, 1.0f / cycles), Mathf.Pow(endColorMulti.g, 1.0f / cycles), Mathf.Pow(endColorMulti.b, 1.0f / cycles));
          endTime = startime + duration;
 
-         var renderer = gameObject.GetComponentsInChildren<Renderer>();
-         foreach (var item in renderer)
+         var renderers = gameObject.GetComponentsInChildren<Renderer>();
+         foreach (var item in renderers)
          {
             DBG.blogDebug("material added: " + item.material.name);
             // Renderer.material makes a per-object copy, so only this object is tinted and shared

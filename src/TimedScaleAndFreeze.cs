@@ -154,12 +154,12 @@ namespace PortablePals
                // The Character is re-enabled on the first scale step only, after the start delay.
                if (firstUpdate)
                {
-                  Character playerCharacter = gameObject.GetComponent<Character>();
-                  if (playerCharacter)
+                  Character character = gameObject.GetComponent<Character>();
+                  if (character)
                   {
-                     if (playerCharacter.enabled == false)
+                     if (character.enabled == false)
                      {
-                        playerCharacter.enabled = true;
+                        character.enabled = true;
                      }
                   }
                   firstUpdate = false;

@@ -414,20 +414,20 @@ namespace CompatPatches
                 return;
             }
 
-            float sls_Lvl;
-            if (float.TryParse(str_SLS_gen_splits[0], NumberStyles.Float, CultureInfo.InvariantCulture, out sls_Lvl) && sls_Lvl > 0)
+            float size;
+            if (float.TryParse(str_SLS_gen_splits[0], NumberStyles.Float, CultureInfo.InvariantCulture, out size) && size > 0)
             {
                  
                 PortablePals.TimedScaleAndFreeze tsf;
                 if (character.TryGetComponent<PortablePals.TimedScaleAndFreeze>(out tsf))
                 {
-                    tsf.sls_Size = sls_Lvl;
+                    tsf.sls_Size = size;
                     blogDebug("character.transform.localScale=" + character.transform.localScale.ToString());
                 }
                 // The stored float is a tenth of the captured value, e.g. 12 becomes 1.2, while
                 // sls_Size keeps the unscaled value.
-                releaseData.SaveFloats.Add("SLS_SIZE", sls_Lvl*.1f);
-                releaseData.sls_Size = sls_Lvl;
+                releaseData.SaveFloats.Add("SLS_SIZE", size*.1f);
+                releaseData.sls_Size = size;
             }
             if (custData.TryGetValue("PP_SLS_MODS", out string mods))
             {
@@ -582,17 +582,17 @@ namespace CompatPatches
         /// </summary>
         public static string getModifiers(Character character)
         {
-            string om;
+            string modifiers;
             if (character.TryGetComponent<MonsterModifiers.Custom_Components.MonsterModifier>(out var monMod))
             {
-                om = String.Join(",", monMod.Modifiers);
-                blogDebug("got modifiers from component: "+ om);
-                return om;
+                modifiers = String.Join(",", monMod.Modifiers);
+                blogDebug("got modifiers from component: "+ modifiers);
+                return modifiers;
             }
 
-            om = character.m_nview.GetZDO().GetString("modifiers", string.Empty) ?? "";
-            blogDebug("got modifiers from zdo: " + om);
-            return om;
+            modifiers = character.m_nview.GetZDO().GetString("modifiers", string.Empty) ?? "";
+            blogDebug("got modifiers from zdo: " + modifiers);
+            return modifiers;
         }
     }
 
@@ -614,8 +614,8 @@ namespace CompatPatches
                     return false;
                 }
 
-                ZDO zDO = netView.GetZDO();
-                long boundPlayerID = zDO.GetLong("playerID", 0L);
+                ZDO zdo = netView.GetZDO();
+                long boundPlayerID = zdo.GetLong("playerID", 0L);
                 blogDebug("bonded player=" + boundPlayerID);
                 blogDebug("playerID=" + player.GetPlayerID());
                 if (boundPlayerID != 0 && boundPlayerID != player.GetPlayerID())
@@ -637,13 +637,13 @@ namespace CompatPatches
             // Runs after the game hands out default gear, and removes it from creatures flagged
             // clearInv. The flag stays set while the inventory is empty, so gear given on a later
             // call is still cleared.
-            PortablePals.TimedScaleAndFreeze item;
-            if (__instance.TryGetComponent<PortablePals.TimedScaleAndFreeze>(out item) && item.clearInv)
+            PortablePals.TimedScaleAndFreeze tsf;
+            if (__instance.TryGetComponent<PortablePals.TimedScaleAndFreeze>(out tsf) && tsf.clearInv)
             {
                 Inventory inventory = __instance.GetInventory();
                 if (inventory.m_inventory.Count() > 0)
                 {
-                    item.clearInv = false;//only clear once, if the user adds inventory back thats fine
+                    tsf.clearInv = false;//only clear once, if the user adds inventory back thats fine
                     inventory.RemoveAll();
                     // Raised after RemoveAll so listeners see the emptied inventory.
                     inventory.Changed();
